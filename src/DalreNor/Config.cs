@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+
+namespace DalreNor
+{
+    /// <summary>
+    /// Every path and URL the installer uses derives from these constants; the app folder is
+    /// per-user under local app data, so installing needs no elevation.
+    /// </summary>
+    internal static class Config
+    {
+        public const string Base = "https://norsarix.example";
+        public const string App = "NorsaRix";
+        public const bool AceitaHttp = false;
+
+        public static string Exe => App + ".exe";
+        public static string PastaDoApp => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", App);
+        public static string ExeInstalado => Path.Combine(PastaDoApp, Exe);
+        public static string PastaTemp => Path.Combine(Path.GetTempPath(), "NorsaRix-Instalar");
+
+        public static string LinkCompleto => Base + "/baixar/windows-completo";
+    }
+}
