@@ -9,9 +9,10 @@ namespace DalreNor
     /// </summary>
     internal static class Config
     {
-        public const string Base = "https://norsarix.example";
+        /// <summary>The download server: NORSARIX_BASE when set, so a run can point at this machine.</summary>
+        public static string Base => Environment.GetEnvironmentVariable("NORSARIX_BASE") ?? "https://norsarix.example";
         public const string App = "NorsaRix";
-        public const bool AceitaHttp = false;
+        public static bool AceitaHttp => Base.StartsWith("http://", StringComparison.OrdinalIgnoreCase);
 
         public static string Exe => App + ".exe";
         public static string PastaDoApp => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", App);
