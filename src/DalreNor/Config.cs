@@ -4,7 +4,7 @@ using System.IO;
 namespace DalreNor
 {
     /// <summary>
-    /// Every path and URL the installer uses derives from these constants; the app folder is
+    /// Every path and URL the installer uses derives from these settings; the app folder is
     /// per-user under local app data, so installing needs no elevation.
     /// </summary>
     internal static class Config
