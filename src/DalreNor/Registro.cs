@@ -22,11 +22,11 @@ namespace DalreNor
                     var caminho = Path.Combine(Config.PastaTemp, "instalar.log");
                     // Once the log passes 200 KB (204800 bytes) it is deleted and restarted rather
                     // than trimmed, keeping disk use bounded.
-                    if (System.IO.File.Exists(caminho) && new FileInfo(caminho).Length > 200 * 1024)
+                    if (File.Exists(caminho) && new FileInfo(caminho).Length > 200 * 1024)
                     {
-                        System.IO.File.Delete(caminho);
+                        File.Delete(caminho);
                     }
-                    System.IO.File.AppendAllText(caminho, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + texto + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(caminho, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + texto + Environment.NewLine, Encoding.UTF8);
                 }
             }
             catch

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -93,7 +95,7 @@ namespace DalreNor
                         Version nova;
                         // Requires a parseable version, a 64-character hex SHA-256 and a link on
                         // the configured host and scheme; anything else is rejected.
-                        if (!Version.TryParse(v.Numero, out nova) || v.Sha.Length != 64 || !System.Linq.Enumerable.All(v.Sha, Uri.IsHexDigit) || !LinkNosso(v.Link))
+                        if (!Version.TryParse(v.Numero, out nova) || v.Sha.Length != 64 || !v.Sha.All(Uri.IsHexDigit) || !LinkNosso(v.Link))
                         {
                             throw new Falha("O servidor respondeu de um jeito inesperado.", "Tente de novo ou use o instalador completo.");
                         }
@@ -182,7 +184,7 @@ namespace DalreNor
                                 var buffer = new byte[81920];
                                 long lidos = ja;
                                 progresso(lidos, total, null);
-                                var ultimo = System.Diagnostics.Stopwatch.StartNew();
+                                var ultimo = Stopwatch.StartNew();
                                 for (;;)
                                 {
                                     // Task.Delay de 30 s derruba a conexão caso a rede simplesmente pare de mandar dados
