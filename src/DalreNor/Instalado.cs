@@ -19,8 +19,7 @@ namespace DalreNor
                     return null;
                 }
                 var info = FileVersionInfo.GetVersionInfo(Config.ExeInstalado);
-                Version v;
-                return Version.TryParse(info.FileVersion ?? "", out v) ? v : new Version(0, 0);
+                return Version.TryParse(info.FileVersion ?? "", out var v) ? v : new Version(0, 0);
             }
             catch
             {

@@ -22,11 +22,10 @@ namespace DalreNor
         [STAThread]
         private static void Main()
         {
-            bool novo;
             // The Local\ prefix limits the mutex to the current session. The using block keeps it
             // held until Application.Run returns, so a second launch keeps failing while the
             // window is open.
-            using (new Mutex(initiallyOwned: true, @"Local\NorsaRix-Instalar", out novo))
+            using (new Mutex(initiallyOwned: true, @"Local\NorsaRix-Instalar", out bool novo))
             {
                 // novo is false when another process already created the mutex, so this copy only
                 // hands focus over and exits.

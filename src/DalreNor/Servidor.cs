@@ -75,7 +75,7 @@ namespace DalreNor
                             throw new HttpRequestException("HTTP " + (int)resp.StatusCode);
                         }
                         var dados = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(corpo);
-                        if (dados == null || !dados.TryGetValue("ok", out var ok) || !(ok is bool) || !(bool)ok)
+                        if (dados == null || !dados.TryGetValue("ok", out var ok) || !(ok is true))
                         {
                             throw new Falha("O servidor não tem uma versão disponível agora.", "Tente de novo em alguns minutos.");
                         }
@@ -92,10 +92,9 @@ namespace DalreNor
                         {
                             v.Link = Config.Base + v.Link;
                         }
-                        Version nova;
                         // Requires a parseable version, a 64-character hex SHA-256 and a link on
                         // the configured host and scheme; anything else is rejected.
-                        if (!Version.TryParse(v.Numero, out nova) || v.Sha.Length != 64 || !v.Sha.All(Uri.IsHexDigit) || !LinkNosso(v.Link))
+                        if (!Version.TryParse(v.Numero, out _) || v.Sha.Length != 64 || !v.Sha.All(Uri.IsHexDigit) || !LinkNosso(v.Link))
                         {
                             throw new Falha("O servidor respondeu de um jeito inesperado.", "Tente de novo ou use o instalador completo.");
                         }
