@@ -33,7 +33,7 @@ namespace DalreNor
             {
                 // Matches by process name without the .exe extension, so any process with that
                 // name counts.
-                return Process.GetProcessesByName("NorsaRix").Length > 0;
+                return Process.GetProcessesByName(Config.App).Length > 0;
             }
             catch
             {
